@@ -22,10 +22,10 @@ namespace Uploadbutton
 		/// Appends to the log box, so InitWriteLog must run before the first call; once an error is
 		/// logged, _errorFound stays true for good.
 		/// </summary>
-		internal static void WriteLog(bool error, string type, string message)
+		internal static void WriteLog(bool Debug, string type, string message)
 		{
-			_errorFound = error || _errorFound;
-			_errorBox.Text += error ? "Error: " : "Info: ";
+			_errorFound = Debug || _errorFound;
+			_errorBox.Text += Debug ? "Error: " : "Info: ";
 			_errorBox.Text += type + Environment.NewLine;
 			_errorBox.Text += message + Environment.NewLine + Environment.NewLine;
 

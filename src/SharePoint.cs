@@ -16,7 +16,6 @@ using Microsoft.Identity.Client;
 using System.Runtime;
 using System.Security.Cryptography;
 using System.Drawing.Imaging;
-using Microsoft.Office.Tools.Word;
 using System.Diagnostics;
 
 namespace Uploadbutton
