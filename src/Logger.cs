@@ -20,7 +20,7 @@ namespace Uploadbutton
         }
 		/// <summary>
 		/// Appends to the log box, so InitWriteLog must run before the first call; once an error is
-		/// logged, _errorFound stays true for good.
+		/// logged, _errorFound stays true until OnUpload resets it for the next upload.
 		/// </summary>
 		internal static void WriteLog(bool Debug, string type, string message)
 		{
@@ -54,6 +54,7 @@ namespace Uploadbutton
 					            ScrollBars = ScrollBars.Vertical
 				            };
 			_errorForm.Controls.Add(_errorBox);
+			_errorForm.FormClosing += (sender, e) => { e.Cancel = e.CloseReason == CloseReason.UserClosing; _errorForm.Hide(); };
 			_errorBox.Text += lang.PrefixZeit + DateTime.Now + Environment.NewLine + Environment.NewLine;
 		}
 
