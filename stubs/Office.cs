@@ -93,6 +93,7 @@ namespace Microsoft.Office.Interop.Word
 
 		public void ExportAsFixedFormat(string OutputFileName, WdExportFormat ExportFormat)
 		{
+			// Latin-1 takes one byte a character, so lengths and offsets are counted in characters.
 			var content = new StringBuilder("BT /F1 11 Tf 56 790 Td 14 TL");
 			foreach (string line in _paragraphs.Take(52))
 				content.Append(" (" + line.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)") + ") '");
@@ -103,16 +104,16 @@ namespace Microsoft.Office.Interop.Word
 				"<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
 				"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
 				"<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
-				"<< /Length " + Latin1.GetByteCount(content.ToString()) + " >>\nstream\n" + content + "\nendstream"
+				"<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream"
 			};
 			var pdf = new StringBuilder("%PDF-1.4\n");
 			var offsets = new List<int>();
 			for (int i = 0; i < objects.Length; i++)
 			{
-				offsets.Add(Latin1.GetByteCount(pdf.ToString()));
+				offsets.Add(pdf.Length);
 				pdf.Append(i + 1 + " 0 obj\n" + objects[i] + "\nendobj\n");
 			}
-			int xref = Latin1.GetByteCount(pdf.ToString());
+			int xref = pdf.Length;
 			pdf.Append("xref\n0 " + (objects.Length + 1) + "\n0000000000 65535 f \n");
 			foreach (int offset in offsets)
 				pdf.Append(offset.ToString("D10") + " 00000 n \n");
