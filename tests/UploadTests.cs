@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Microsoft.Office.Interop.Word;
@@ -22,12 +24,15 @@ namespace Uploadbutton.Tests
 		private static readonly XNamespace Vt = "http://schemas.openxmlformats.org/officeDocument/2006/docPropsVTypes";
 		private readonly string _root = Path.Combine(Path.GetTempPath(), "Uploadbutton.Tests", Guid.NewGuid().ToString());
 		private readonly string _org;
+		// A part of the .docx that makes it as large as a test needs, stored as it is.
+		private byte[] _attachment;
 
 		public UploadTests()
 		{
 			_org = Path.Combine(_root, "data", "crm", "crm.example.com");
 			Directory.CreateDirectory(_org);
 			Environment.SetEnvironmentVariable("STUB_DATA", Path.Combine(_root, "data"));
+			Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo("en-US");
 		}
 
 		public void Dispose()
@@ -45,6 +50,7 @@ namespace Uploadbutton.Tests
 					            ["OrgName"]   = "crm",
 					            ["TypeName"]  = "account",
 					            ["EntityId"]  = AccountId,
+					            ["ClientId"]  = "9c1d4e2a-6b3f-4a58-8e07-2d5f1b7c3a94",
 					            ["FileName"]  = "Angebot",
 					            ["UploadAs"]  = "Annotation",
 					            ["PdfUpload"] = "OnlyWordDoc"
@@ -59,6 +65,9 @@ namespace Uploadbutton.Tests
 					new XElement(W + "p", new XElement(W + "r", new XElement(W + "t", "Angebot für Musterfirma"))))));
 				Write(zip, "docProps/custom.xml", new XElement(Custom + "Properties", props.Select(p =>
 					new XElement(Custom + "property", new XAttribute("name", p.Key), new XElement(Vt + "lpwstr", p.Value)))));
+				if (_attachment != null)
+					using (var stream = zip.CreateEntry("word/media/attachment.bin", CompressionLevel.NoCompression).Open())
+						stream.Write(_attachment, 0, _attachment.Length);
 			}
 			new UploadExtensibility().OnUpload(new RibbonControl { Context = new Window { Document = new Document(path) } });
 			return path;
@@ -68,6 +77,35 @@ namespace Uploadbutton.Tests
 		{
 			using (var stream = zip.CreateEntry(name).Open())
 				part.Save(stream);
+		}
+
+		private void Record(string entity, string id, string attributes)
+		{
+			Directory.CreateDirectory(Path.Combine(_org, entity));
+			File.WriteAllText(Path.Combine(_org, entity, id + ".xml"), $"<{entity} id='{id}'>{attributes}</{entity}>");
+		}
+
+		/// <summary>Writes a SharePoint site with the account's document location, account / Musterfirma, and gives its folder, created when asked.</summary>
+		private string SharePointLocation(bool withFolder)
+		{
+			string site = Guid.NewGuid().ToString(), library = Guid.NewGuid().ToString();
+			Record("sharepointsite", site, "<absoluteurl type='String'>https://sharepoint.example.com/sites/crm</absoluteurl>");
+			Record("sharepointdocumentlocation", library, "<relativeurl type='String'>account</relativeurl>" +
+				"<parentsiteorlocation type='EntityReference' entity='sharepointsite'>" + site + "</parentsiteorlocation>");
+			Record("sharepointdocumentlocation", Guid.NewGuid().ToString(), "<relativeurl type='String'>Musterfirma</relativeurl>" +
+				"<parentsiteorlocation type='EntityReference' entity='sharepointdocumentlocation'>" + library + "</parentsiteorlocation>" +
+				"<regardingobjectid type='EntityReference' entity='account'>" + AccountId + "</regardingobjectid>");
+			string folder = Path.Combine(_root, "data", "sharepoint", "sharepoint.example.com", "sites", "crm", "account", "Musterfirma");
+			if (withFolder)
+				Directory.CreateDirectory(folder);
+			return folder;
+		}
+
+		private static byte[] RandomBytes(int count)
+		{
+			var bytes = new byte[count];
+			new Random(count).NextBytes(bytes);
+			return bytes;
 		}
 
 		private XElement[] Records(string entity)
@@ -124,6 +162,50 @@ namespace Uploadbutton.Tests
 			Assert.Equal("Angebot.pdf", note.Element("filename").Value);
 			Assert.Equal("application/pdf", note.Element("mimetype").Value);
 			Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(Convert.FromBase64String(note.Element("documentbody").Value)));
+		}
+
+		[Fact]
+		public void SharePoint_puts_the_document_and_its_pdf_into_the_records_folder()
+		{
+			string folder = SharePointLocation(true);
+			string path = Upload(("UploadAs", "SharePoint"), ("PdfUpload", "WordAndPdf"));
+
+			Assert.False(Logger._errorFound);
+			Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(Path.Combine(folder, "Angebot.docx")));
+			Assert.Equal(File.ReadAllBytes(UploadExtensibility._pdfPath), File.ReadAllBytes(Path.Combine(folder, "Angebot.pdf")));
+		}
+
+		[Fact]
+		public void SharePoint_uploads_a_document_above_2_MB_in_chunks_that_land_whole()
+		{
+			string folder = SharePointLocation(true);
+			_attachment = RandomBytes(5 * 1024 * 1024);
+			string path = Upload(("UploadAs", "SharePoint"));
+
+			Assert.False(Logger._errorFound);
+			Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(Path.Combine(folder, "Angebot.docx")));
+		}
+
+		[Fact]
+		public void SharePoint_for_a_record_without_document_location_shows_the_error_and_writes_nothing()
+		{
+			string folder = SharePointLocation(true);
+			Upload(("UploadAs", "SharePoint"), ("EntityId", Guid.NewGuid().ToString()));
+
+			Assert.True(Logger._errorFound);
+			Assert.Contains("document location", Logger._lastError);
+			Assert.Empty(Directory.GetFiles(folder));
+		}
+
+		[Fact]
+		public void SharePoint_location_whose_folder_is_missing_shows_the_needs_a_folder_error()
+		{
+			string folder = SharePointLocation(false);
+			Upload(("UploadAs", "SharePoint"));
+
+			Assert.True(Logger._errorFound);
+			Assert.Contains("needs a folder", Logger._lastError);
+			Assert.False(Directory.Exists(folder));
 		}
 
 		[Fact]
