@@ -250,8 +250,11 @@ namespace Uploadbutton
                     break;
 
                 case AttributeTypeCode.BigInt:
-                // BigInt is parsed as int here as well, so a value outside the int range does not
-                // parse and gives null.
+                    if (long.TryParse(valueText, NumberStyles.Any,
+                                      CultureInfo.InvariantCulture, out long outLong))
+                        value = outLong;
+                    break;
+
                 case AttributeTypeCode.Integer:
                     if (int.TryParse(valueText, NumberStyles.Any,
                                      CultureInfo.InvariantCulture, out int outInt2))
@@ -348,7 +351,7 @@ namespace Uploadbutton
                 FileContinuationToken = initializeFileBlocksUploadResponse.FileContinuationToken,
                 BlockList             = blockIds.ToArray(),
                 FileName              = fileName,
-                MimeType              = "application/msword"
+                MimeType              = split[split.Length - 1] == "pdf" ? "application/pdf" : "application/msword"
             };
 
             // Execute CommitFileBlocksUploadRequest.

@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Tooling.Connector;
 using Xunit;
 
 // The add-in keeps its state in static fields, so the tests run one after the other.
@@ -43,6 +46,68 @@ namespace Uploadbutton.Tests
 
 			var unlisted = new ResolveEventArgs("Some.Other.Library, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null");
 			Assert.Null(Helper.ReturnAvailableAssembly(null, unlisted));
+		}
+	}
+
+	/// <summary>Dynamics.ParseValue against a CRM organisation whose table t has a column of each type.</summary>
+	public class ParseValueTests : IDisposable
+	{
+		private const string AccountId = "3f2b8c1e-5a47-4d2e-9b61-0c7a1d9e4f58";
+		private readonly string _root = Path.Combine(Path.GetTempPath(), "Uploadbutton.Tests", Guid.NewGuid().ToString());
+
+		public ParseValueTests()
+		{
+			string org = Path.Combine(_root, "crm", "crm.example.com");
+			Directory.CreateDirectory(org);
+			File.WriteAllLines(Path.Combine(org, "attributes.txt"), new[]
+			{
+				"t.flag=Boolean", "t.date=DateTime", "t.amount=Decimal", "t.ratio=Double", "t.account=Lookup", "t.price=Money",
+				"t.choice=Picklist", "t.state=State", "t.status=Status", "t.name=String", "t.key=Uniqueidentifier",
+				"t.count=Integer", "t.big=BigInt", "t.rules=CalendarRules"
+			});
+			Environment.SetEnvironmentVariable("STUB_DATA", _root);
+			Dynamics._orgServ = new CrmServiceClient("Url=https://crm.example.com");
+		}
+
+		public void Dispose()
+		{
+			Environment.SetEnvironmentVariable("STUB_DATA", null);
+			Directory.Delete(_root, true);
+		}
+
+		[Fact]
+		public void Each_type_family_parses_its_text()
+		{
+			Assert.Equal(true, Dynamics.ParseValue("t", "flag", "True"));
+			var date = Assert.IsType<DateTime>(Dynamics.ParseValue("t", "date", "03/01/2026 12:30"));
+			Assert.Equal(new DateTime(2026, 3, 1, 12, 30, 0), date.ToUniversalTime());
+			Assert.Equal(1234.5m, Dynamics.ParseValue("t", "amount", "1,234.5"));
+			Assert.Equal(0.25, Dynamics.ParseValue("t", "ratio", "0.25"));
+			var account = Assert.IsType<EntityReference>(Dynamics.ParseValue("t", "account", "account[" + AccountId + "]"));
+			Assert.Equal("account", account.LogicalName);
+			Assert.Equal(new Guid(AccountId), account.Id);
+			Assert.Equal(99.95m, Assert.IsType<Money>(Dynamics.ParseValue("t", "price", "99.95")).Value);
+			foreach (string column in new[] { "choice", "state", "status" })
+				Assert.Equal(2, Assert.IsType<OptionSetValue>(Dynamics.ParseValue("t", column, "2")).Value);
+			Assert.Equal("Angebot", Dynamics.ParseValue("t", "name", "Angebot"));
+			Assert.Equal(new Guid(AccountId), Dynamics.ParseValue("t", "key", AccountId));
+			Assert.Equal(42, Dynamics.ParseValue("t", "count", "42"));
+			Assert.Equal(5000000000L, Dynamics.ParseValue("t", "big", "5000000000"));
+			Assert.Equal(7L, Dynamics.ParseValue("t", "big", "7"));
+		}
+
+		[Fact]
+		public void Text_that_does_not_parse_gives_null()
+		{
+			foreach (string column in new[] { "flag", "date", "amount", "ratio", "account", "price", "choice", "key", "count", "big" })
+				Assert.Null(Dynamics.ParseValue("t", column, "x"));
+			Assert.Null(Dynamics.ParseValue("t", "account", "account[x]"));
+		}
+
+		[Fact]
+		public void An_attribute_type_it_does_not_know_throws()
+		{
+			Assert.Throws<ArgumentOutOfRangeException>(() => Dynamics.ParseValue("t", "rules", "x"));
 		}
 	}
 }

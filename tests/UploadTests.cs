@@ -209,6 +209,25 @@ namespace Uploadbutton.Tests
 		}
 
 		[Fact]
+		public void CustomTable_puts_a_document_above_4_MB_into_the_file_column_of_a_new_record_pointing_at_the_record()
+		{
+			File.WriteAllText(Path.Combine(_org, "attributes.txt"), "new_dokument.new_accountid=Lookup\n");
+			_attachment = RandomBytes(5 * 1024 * 1024);
+			string path = Upload(("UploadAs", "CustomTable"), ("PdfUpload", "WordAndPdf"),
+			                     ("CustomTable", "new_dokument"), ("LookupColumn", "new_accountid"), ("FileColumn", "new_datei"));
+
+			Assert.False(Logger._errorFound);
+			var records = Records("new_dokument");
+			Assert.Equal(2, records.Length);
+			Assert.All(records, record => Assert.Equal(AccountId, record.Element("new_accountid").Value));
+			string word = Assert.Single(Directory.GetFiles(Path.Combine(_org, "new_dokument"), "Angebot.docx", SearchOption.AllDirectories));
+			Assert.Equal(File.ReadAllBytes(path), File.ReadAllBytes(word));
+			var files = Records("fileattachment").ToDictionary(file => file.Element("filename").Value, file => file.Element("mimetype").Value);
+			Assert.Equal("application/msword", files["Angebot.docx"]);
+			Assert.Equal("application/pdf", files["Angebot.pdf"]);
+		}
+
+		[Fact]
 		public void A_document_without_EntityId_shows_the_error_dialog_whose_log_opens_again_and_creates_nothing()
 		{
 			Upload(("EntityId", ""));
