@@ -15,7 +15,7 @@ namespace Uploadbutton
         internal static string GetVersion()
         {
             var myFileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
-            return myFileVersionInfo.FileMajorPart + "." + myFileVersionInfo.FileMinorPart + "." + myFileVersionInfo.ProductBuildPart;
+            return myFileVersionInfo.FileMajorPart + "." + myFileVersionInfo.FileMinorPart + "." + myFileVersionInfo.FileBuildPart;
         }
         /// <summary>
         /// Looks up an embedded resource by a name that ignores case and returns its text, or null

@@ -48,7 +48,7 @@ namespace Uploadbutton
 
 			_errorBox = new TextBox
 				            {
-					            Size      = new Size(_errorForm.Size.Width - 3, _errorForm.Size.Height - 7),
+					            Size      = _errorForm.ClientSize,
 					            ReadOnly  = true,
 					            Multiline = true,
 					            ScrollBars = ScrollBars.Vertical

@@ -134,7 +134,7 @@ namespace Uploadbutton
                 "method={0}\r\n\t\t\t\t\t\t\t\t        &url_list=[global.asa]\r\n\t\t\t\t\t\t\t\t        &listHiddenDocs=false\r\n\t\t\t\t\t\t\t\t        &listLinkInfo=true");
 
                 // Status 327684 in the RPC reply marks a missing page; any reply without it counts
-                // as Exist, including an error message string returned by SendCheckRequest.
+                // as Exist.
                 if (serviceResult.IndexOf("\n<li>status=327684") == -1) // Seite gefunden
                     return CheckStatus.Exist;
                 else
@@ -260,15 +260,15 @@ namespace Uploadbutton
                         Logger.WriteLog(Debug: false, "SendCheckRequest", "falsche Credentials");
 
                         Logger.WriteLog(true, "SendCheckRequest", "Credential Abfrage wurde abgebrochen: " + webResponse.StatusDescription);
-                        return webex.Message;
+                        return null;
                     }
                     Logger.WriteLog(true, "SendCheckRequest", webex.Message);
-                    return webex.Message;
+                    return null;
                 }
                 else
                 {
                     Logger.WriteLog(true, "SendCheckRequest", webex.Message);
-                    return (webex.Message);
+                    return null;
                 }
             }
             catch (Exception exc)
@@ -433,6 +433,7 @@ namespace Uploadbutton
             {
                 Logger.WriteLog(true, "SharePoint Upload RPC", exc.Message);
                 Logger._lastError = exc.Message;
+                return;
             }
 
             Logger.WriteLog(Debug: false, "SharePoint Object Upload", "Relative URL für SharePoint-Ordner wird erstellt");

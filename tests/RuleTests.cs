@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
 using Microsoft.Xrm.Sdk;
 using Microsoft.Xrm.Tooling.Connector;
 using Xunit;
@@ -46,6 +49,18 @@ namespace Uploadbutton.Tests
 
 			var unlisted = new ResolveEventArgs("Some.Other.Library, Version=1.0.0.0, Culture=neutral, PublicKeyToken=null");
 			Assert.Null(Helper.ReturnAvailableAssembly(null, unlisted));
+		}
+
+		[Fact]
+		public void SiteCheck_of_a_site_that_cannot_be_reached_is_an_error_not_an_existing_site()
+		{
+			var closed = new TcpListener(IPAddress.Loopback, 0);
+			closed.Start();
+			int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+			closed.Stop();
+
+			var siteCheck = typeof(SharePoint).GetMethod("SiteCheck", BindingFlags.NonPublic | BindingFlags.Instance);
+			Assert.Equal(CheckStatus.Error, siteCheck.Invoke(new SharePoint(), new object[] { "http://localhost:" + port + "/", "sites/crm/" }));
 		}
 	}
 
