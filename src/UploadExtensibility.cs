@@ -46,12 +46,12 @@ namespace Uploadbutton
 		{
 			Document doc = ((Window)control.Context).Document;
 
-			// 1. Neuer Upload: Fehlerstatus zurücksetzen, Sprache und Version
+			// Neuer Upload: Fehlerstatus zurücksetzen, Sprache und Version
 			Logger._errorFound = false;
 			Logger._lcid = CultureInfo.CurrentUICulture.LCID;
 			Logger.WriteLog(false, "Upload", "Version: " + Helper.GetVersion());
 
-			// 2. Dokumenteigenschaften auslesen
+			// Dokumenteigenschaften auslesen
 			object props = doc.CustomDocumentProperties;
 			_myProps.WordUrl = DocumentProps.GetPropertyValue(props, "WordUrl");
 			_myProps.OrgName = DocumentProps.GetPropertyValue(props, "OrgName");
@@ -66,7 +66,7 @@ namespace Uploadbutton
 			Enum.TryParse(DocumentProps.GetPropertyValue(props, "PdfUpload"), true, out PdfType pdfUpload);
 			_myProps.PdfUpload = pdfUpload;
 
-			// 3. Ohne die nötigen Eigenschaften kein Upload
+			// Ohne die nötigen Eigenschaften kein Upload
 			if (!_myProps.IsUploadable)
 			{
 				Logger.SetLastError("Dem Dokument fehlt eine der Eigenschaften WordUrl, OrgName, TypeName oder EntityId.",
@@ -76,7 +76,7 @@ namespace Uploadbutton
 				return;
 			}
 
-			// 4. Fortschritt anzeigen, Dokument speichern und bei Bedarf als PDF exportieren
+			// Fortschritt anzeigen, Dokument speichern und bei Bedarf als PDF exportieren
 			var progressForm = new Form
 				                   {
 					                   Text            = "Upload",
@@ -106,7 +106,7 @@ namespace Uploadbutton
 				}
 				_uplBar.Value = 30;
 
-				// 5. Verbindung zum CRM
+				// Verbindung zum CRM
 				if (Dynamics.GetService() == null)
 				{
 					Logger.SetLastError("Keine Verbindung zum CRM unter " + _myProps.Host + ".",
@@ -116,7 +116,7 @@ namespace Uploadbutton
 				else
 				{
 					_uplBar.Value = 50;
-					// 6. Upload je nach Art
+					// Upload je nach Art
 					switch (_myProps.UploadAs)
 					{
 						case UploadType.Annotation:
@@ -164,7 +164,7 @@ namespace Uploadbutton
 				Logger.WriteLog(true, "Upload", ex.ToString());
 			}
 
-			// 7. Fortschritt schließen; der Balken bleibt für den nächsten Upload erhalten
+			// Fortschritt schließen; der Balken bleibt für den nächsten Upload erhalten
 			progressForm.Controls.Remove(_uplBar);
 			progressForm.Close();
 			if (Logger._errorFound)
