@@ -165,17 +165,17 @@ namespace Uploadbutton
         internal static object ParseValue(string tableName, string columnName, string valueText)
         {
             // Retrieve attribute metadata
-            var request2 =
+            var attributeRequest =
                 new RetrieveAttributeRequest {
                     EntityLogicalName = tableName,
                     LogicalName       = columnName,
                     RetrieveAsIfPublished = false
                 };
-            var response2 =
-                (RetrieveAttributeResponse) _orgServ.Execute(request2);
+            var attributeResponse =
+                (RetrieveAttributeResponse) _orgServ.Execute(attributeRequest);
 
             object value = null;
-            var   at     = response2.AttributeMetadata.AttributeType;
+            var   at     = attributeResponse.AttributeMetadata.AttributeType;
             if (at == null)
                 throw new ArgumentOutOfRangeException();
             switch ((AttributeTypeCode) at)
@@ -257,8 +257,8 @@ namespace Uploadbutton
 
                 case AttributeTypeCode.Integer:
                     if (int.TryParse(valueText, NumberStyles.Any,
-                                     CultureInfo.InvariantCulture, out int outInt2))
-                        value = outInt2;
+                                     CultureInfo.InvariantCulture, out int outInteger))
+                        value = outInteger;
                     break;
 
                 default:
@@ -329,7 +329,7 @@ namespace Uploadbutton
 
                 // Create UploadBlockRequest
                 // and set the property values
-                var uploadBlockRequest1 = new UploadBlockRequest
+                var uploadBlockRequest = new UploadBlockRequest
                 {
                     FileContinuationToken = initializeFileBlocksUploadResponse.FileContinuationToken,
                     BlockData             = buffer,
@@ -338,7 +338,7 @@ namespace Uploadbutton
                 };
 				// Every block must be uploaded under the same continuation token as the initialize
 				// call, or the commit cannot find them.
-				_orgServ.Execute(uploadBlockRequest1);
+				_orgServ.Execute(uploadBlockRequest);
 
             }
 
@@ -346,7 +346,7 @@ namespace Uploadbutton
 
             // Create CommitFileBlocksUploadRequest
             // and set the property values
-            var commitFileBlocksUploadRequest1 = new CommitFileBlocksUploadRequest
+            var commitFileBlocksUploadRequest = new CommitFileBlocksUploadRequest
             {
                 FileContinuationToken = initializeFileBlocksUploadResponse.FileContinuationToken,
                 BlockList             = blockIds.ToArray(),
@@ -355,7 +355,7 @@ namespace Uploadbutton
             };
 
             // Execute CommitFileBlocksUploadRequest.
-            _orgServ.Execute(commitFileBlocksUploadRequest1);
+            _orgServ.Execute(commitFileBlocksUploadRequest);
 
         }
 
