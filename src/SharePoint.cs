@@ -122,7 +122,7 @@ namespace Uploadbutton
         {
             // author.dll is the FrontPage Server Extensions RPC endpoint; spUrl and siteColl are
             // concatenated as given, so siteColl must end with "/" for the path to join correctly.
-            string cantiUrl = spUrl + siteColl + "_vti_bin/_vti_aut/author.dll";
+            string rpcUrl = spUrl + siteColl + "_vti_bin/_vti_aut/author.dll";
 
             Logger.WriteLog(Debug: false, "Site Check", "start request");
 
@@ -130,7 +130,7 @@ namespace Uploadbutton
             {
                 // A null return from SendCheckRequest makes IndexOf throw, which lands in the
                 // catch and yields CheckStatus.Error.
-                string serviceResult = SendCheckRequest(cantiUrl, "getDocsMetaInfo: 12.0.0.4518",
+                string serviceResult = SendCheckRequest(rpcUrl, "getDocsMetaInfo: 12.0.0.4518",
                 "method={0}\r\n\t\t\t\t\t\t\t\t        &url_list=[global.asa]\r\n\t\t\t\t\t\t\t\t        &listHiddenDocs=false\r\n\t\t\t\t\t\t\t\t        &listLinkInfo=true");
 
                 // Status 327684 in the RPC reply marks a missing page; any reply without it counts
@@ -282,13 +282,13 @@ namespace Uploadbutton
         private CheckStatus DocCheck(string siteColl, string folderPath)
         {
             // Unlike SiteCheck, siteColl here must already hold the full base URL ending with "/".
-            string cantiUrl = siteColl + "_vti_bin/_vti_aut/author.dll";
+            string rpcUrl = siteColl + "_vti_bin/_vti_aut/author.dll";
 
             Logger.WriteLog(Debug: false, "Document Check", "start request");
 
             try
             {
-                string serviceResult = SendCheckRequest(cantiUrl, "list documents: 12.0.0.4518",
+                string serviceResult = SendCheckRequest(rpcUrl, "list documents: 12.0.0.4518",
                 @"method={0}
 					&service_name=/
 					&listHiddenDocs=false
@@ -323,7 +323,7 @@ namespace Uploadbutton
             string sharepointServerUrl = "";
             string siteCollectionUrl = "";
             string sharepointFolderPath = "";
-            string _relativeUrl = "";
+            string relativeUrl = "";
 
             try
             {
@@ -333,7 +333,7 @@ namespace Uploadbutton
                     string sTypeId = SecurityElement.Escape(UploadExtensibility._myProps.EntityId);              // z.B."8F389F44-41E9-1E38-8FED-970FCCB311D2"
 
                     // Querystring für Ordnerabfrage vorbereiten
-                    string fetchXml1 =
+                    string documentFetchXml =
                            "<fetch distinct='false' mapping='logical' returntotalrecordcount='true' page='1' count='10' no-lock='false'>\r\n" +
                            "                        <entity name='sharepointdocument'>\r\n" +
                            "                               <attribute name='documentid' />\r\n" +
@@ -353,7 +353,7 @@ namespace Uploadbutton
                     {
                         // The result of this first query is only logged; a failure here is logged
                         // and does not stop the upload.
-                        EntityCollection ec = Dynamics._orgServ.RetrieveMultiple(new FetchExpression(fetchXml1));
+                        EntityCollection ec = Dynamics._orgServ.RetrieveMultiple(new FetchExpression(documentFetchXml));
                         Logger.WriteLog(Debug: false, "SharePoint Upload RPC", "Abfrage für Sharepoint Document durchgeführt: " + ec.Entities.Count);
                     }
                     catch (Exception exRetrieveListLocationRights)
@@ -366,7 +366,7 @@ namespace Uploadbutton
 
                     // Ordner des Datensatzes ermitteln
                     docListColl = new EntityCollection();
-                    string fetchXml2 =
+                    string locationFetchXml =
                                            "<fetch mapping='logical' version='1.0' count='5000' page='1' paging-cookie='' aggregate='false' distinct='0'>\r\n" +
                                            "                                            <entity name='sharepointdocumentlocation'>\r\n" +
                                            "                                            <attribute name='sharepointdocumentlocationid' />\r\n" +
@@ -378,7 +378,7 @@ namespace Uploadbutton
 
                     try
                     {
-                        docListColl = Dynamics._orgServ.RetrieveMultiple(new FetchExpression(fetchXml2));
+                        docListColl = Dynamics._orgServ.RetrieveMultiple(new FetchExpression(locationFetchXml));
                     }
                     catch (Exception exRetrieveListLoc)
                     {
@@ -410,7 +410,7 @@ namespace Uploadbutton
 
                         sharepointServerUrl = sharePointRes.AbsoluteUrl + "/";
                         siteCollectionUrl = sharePointRes.SiteCollectionUrl + "/";
-                        _relativeUrl = sharePointRes.AbsoluteUrl.Replace(sharePointRes.SiteCollectionUrl, String.Empty);
+                        relativeUrl = sharePointRes.AbsoluteUrl.Replace(sharePointRes.SiteCollectionUrl, String.Empty);
                         sharepointFolderPath = sharepointServerUrl.Replace(siteCollectionUrl, "");
                         // The server URL is cleared after it served to build the folder path, so
                         // the following log shows it empty.
@@ -442,11 +442,11 @@ namespace Uploadbutton
             // the setting is NoPdf or OnlyWordDoc.
             if (UploadExtensibility._myProps.PdfUpload != PdfType.OnlyPdf)
             {
-                SharePointOnlineUpload(siteCollectionUrl, _relativeUrl, documentFullName);
+                SharePointOnlineUpload(siteCollectionUrl, relativeUrl, documentFullName);
             }
             if (UploadExtensibility._myProps.PdfUpload != PdfType.NoPdf && UploadExtensibility._myProps.PdfUpload != PdfType.OnlyWordDoc)
             {
-                SharePointOnlineUpload(siteCollectionUrl, _relativeUrl, UploadExtensibility._pdfPath);
+                SharePointOnlineUpload(siteCollectionUrl, relativeUrl, UploadExtensibility._pdfPath);
             }
             
             return; // ende von SharePointStandardUpload
