@@ -137,11 +137,9 @@ namespace Uploadbutton
                         $"Assembly '{args.Name}' nicht gefunden -> Suche nach alternativer Version");
 
                     var regX = new Regex(@",.*");
-                    {
-                        // Assembly.Load can throw if no version is found at all; the exception
-                        // goes to whoever raised the resolve event.
-                        return Assembly.Load(regX.Replace(args.Name,string.Empty));
-                    }
+                    // Assembly.Load can throw if no version is found at all; the exception
+                    // goes to whoever raised the resolve event.
+                    return Assembly.Load(regX.Replace(args.Name,string.Empty));
                 }
             }
 
@@ -159,11 +157,11 @@ namespace Uploadbutton
         /// </summary>
         internal static async Task<ClientContext> ReturnContext(string siteColl)
         {
-            var authenticationResult =
+            var authenticationManager =
                 AuthenticationManager.CreateWithInteractiveLogin(UploadExtensibility._appId, 
                                                                  UploadExtensibility._redirectUri, 
                                                                  onTokenCacheCreated: TokenCacheHelper.EnableSerialization);
-            return await authenticationResult.GetContextAsync(siteColl);
+            return await authenticationManager.GetContextAsync(siteColl);
         }
     }
 }
