@@ -44,8 +44,7 @@ namespace Uploadbutton
             // die Sharepoint-Instanz besitzt oder die Sharepoint-Instanz nicht lokal angebunden ist
             SecureString sharepointPw = new SecureString();
 
-            char[] temp = _spPassword.ToCharArray();
-            foreach (char c in temp)
+            foreach (char c in _spPassword)
             {
                 sharepointPw.AppendChar(c);
             }
